@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# ./build.sh        builds the library, the stand-ins and the tests
+# ./build.sh test   builds and runs the tests (under Mono, with Xvfb for Windows Forms)
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build tests/caltatra.DevTools.Tests.csproj -nologo -v q
+if [ "${1:-}" = "test" ]; then
+  xvfb-run -a dotnet test tests/caltatra.DevTools.Tests.csproj --no-build -nologo
+fi
