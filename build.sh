@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+dotnet build stubs/DeviceStandIn/DeviceStandIn.csproj -nologo -v q
 dotnet build tests/caltatra.DevTools.Tests.csproj -nologo -v q
 if [ "${1:-}" = "test" ]; then
   xvfb-run -a dotnet test tests/caltatra.DevTools.Tests.csproj --no-build -nologo
