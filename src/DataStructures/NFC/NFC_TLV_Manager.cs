@@ -126,27 +126,27 @@ namespace caltatra.DevTools.DataStructures.NFC
             else m_LastBlockRead = 3;
         }
 
-        public NDEF_Message.NDEF_Record[] GetNdefRecordsOfFirstNdefMessage()
+        public NdefRecord[] GetNdefRecordsOfFirstNdefMessage()
         {
             for (int i = 0; i < NfcTlvList.Count; i++)
             {
                 if (NfcTlvList[i].IsNdefMessage)
                 {
-                    NDEF_Message ndefMessage = new NDEF_Message(NfcTlvList[i].ToByteArray());
+                    NdefMessage ndefMessage = new NdefMessage(NfcTlvList[i].ToByteArray());
                     return ndefMessage.GetRecords();
                 }
             }
             return null;
         }
 
-        public NDEF_Message[] GetNdefMessages()
+        public NdefMessage[] GetNdefMessages()
         {
-            List<NDEF_Message> messageList = new List<NDEF_Message>();
+            List<NdefMessage> messageList = new List<NdefMessage>();
             for (int i = 0; i < NfcTlvList.Count; i++)
             {
                 if (NfcTlvList[i].IsNdefMessage)
                 {
-                    messageList.Add(new NDEF_Message(NfcTlvList[i].ToByteArray()));
+                    messageList.Add(new NdefMessage(NfcTlvList[i].ToByteArray()));
                 }
             }
             return messageList.ToArray();
