@@ -26,10 +26,12 @@ namespace caltatra.DevTools.Communication.SerialPort
 		[DllImport("libc", SetLastError = true)]
 		private static extern IntPtr write(int _fd, byte[] _buffer, UIntPtr _count);
 
-		[DllImport("libc", SetLastError = true)]
+		// ioctl is looked up in the process's global symbols, as a C program's call would be, so
+		// an ioctl preloaded with LD_PRELOAD (the test shim, stubs/ptyshim) is the one called.
+		[DllImport("__Internal", SetLastError = true)]
 		private static extern int ioctl(int _fd, UIntPtr _request, IntPtr _arg);
 
-		[DllImport("libc", SetLastError = true)]
+		[DllImport("__Internal", SetLastError = true)]
 		private static extern int ioctl(int _fd, UIntPtr _request, out int _arg);
 
 		private int m_fd = -1;
