@@ -58,10 +58,7 @@ namespace caltatra.DevTools.Tests
 			{
 				try { process.Kill(); process.WaitForExit(2000); } catch { }
 			}
-			foreach (string link in m_links)
-			{
-				if (File.Exists(link) || Directory.Exists(Path.GetDirectoryName(link))) File.Delete(link);
-			}
+			foreach (string link in m_links) File.Delete(link); // socat, killed, leaves its link
 			Directory.Delete(m_dir, true);
 		}
 
