@@ -96,8 +96,7 @@ namespace caltatra.DevTools.HostControl
 
         public static bool Initialize()
         {
-            // A second call does not start another thread; a thread started after Dispose is not
-            // detected, since m_initialized is never cleared.
+            // A second call does not start another thread.
             if (m_initialized)
                 return true;
 
@@ -125,8 +124,9 @@ namespace caltatra.DevTools.HostControl
         public static void Dispose()
         {
             // Only signals the loop; it ends after its current sleep, and CheckActive turns false
-            // once it has.
+            // once it has. Initialize starts it again.
             m_dispose = true;
+            m_initialized = false;
         }
 
         private static void ThreadCheck()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using caltatra.DevTools.Communication.UDP;
 using caltatra.DevTools.DataStructures;
 using caltatra.DevTools.HostControl.Settings;
 

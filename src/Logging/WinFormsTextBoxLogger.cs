@@ -3,6 +3,7 @@ namespace caltatra.DevTools.Logging
     using System;
     using System.Windows.Forms;
     using caltatra.DevTools.DataStructures;
+    using caltatra.DevTools.HostControl;
 
     /// <summary>
     /// Writes log lines to a Windows Forms text box from any thread.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using caltatra.DevTools.Logging.UdpLogger;
+using caltatra.DevTools.Logging;
 using caltatra.DevTools.Serializer;
 namespace caltatra.DevTools.HostControl.Settings
 {
