@@ -27,7 +27,7 @@ namespace caltatra.DevTools.Logging
 		{
 			string folder = _loggingPath;
 			if (_newEachDay)
-				folder += _now.ToString("yyyy_MM_dd") + "\\";
+				folder += _now.ToString("yyyy_MM_dd") + Path.DirectorySeparatorChar;
 			if (!Directory.Exists(folder))
 				Directory.CreateDirectory(folder);
 

@@ -88,6 +88,7 @@ namespace caltatra.DevTools.Logging
 
 		private List<string> m_lines = new List<string>();
 		private LogFiles m_files = new LogFiles();
+		private object m_lock = new object();
 		private ManualResetEvent m_wake = new ManualResetEvent(false);
 		private Thread m_thread;
 		private bool m_failing;
@@ -134,7 +135,7 @@ namespace caltatra.DevTools.Logging
 				return;
 
 			bool first;
-			lock (m_lines)
+			lock (m_lock)
 			{
 				first = m_lines.Count == 0;
 				m_lines.Add(_text);
@@ -148,7 +149,7 @@ namespace caltatra.DevTools.Logging
 		/// </summary>
 		public void TryToFreeSpace()
 		{
-			lock (m_lines)
+			lock (m_lock)
 			{
 				m_lines.RemoveRange(0, (m_lines.Count + 1) / 2);
 			}
@@ -172,12 +173,13 @@ namespace caltatra.DevTools.Logging
 				m_wake.WaitOne(ThreadIdleTime_ms);
 				WriteLines();
 			}
+			WriteLines();
 		}
 
 		private void WriteLines()
 		{
 			List<string> lines;
-			lock (m_lines)
+			lock (m_lock)
 			{
 				if (m_lines.Count == 0)
 					return;
@@ -205,7 +207,7 @@ namespace caltatra.DevTools.Logging
 			catch
 			{
 				// the lines stay for the next try
-				lock (m_lines)
+				lock (m_lock)
 				{
 					m_lines.InsertRange(0, lines);
 				}

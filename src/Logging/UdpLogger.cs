@@ -52,6 +52,7 @@ namespace caltatra.DevTools.Logging
 		}
 
 		private List<Item> m_items = new List<Item>();
+		private object m_lock = new object();
 		private ManualResetEvent m_wake = new ManualResetEvent(false);
 		private UdpClient m_udpClient;
 		private Thread m_thread;
@@ -101,7 +102,7 @@ namespace caltatra.DevTools.Logging
 			item.Data = _data;
 			item.Time = DateTime.Now;
 			bool first;
-			lock (m_items)
+			lock (m_lock)
 			{
 				first = m_items.Count == 0;
 				m_items.Add(item);
@@ -130,12 +131,13 @@ namespace caltatra.DevTools.Logging
 				m_wake.WaitOne(ThreadIdleTime_ms);
 				SendItems();
 			}
+			SendItems();
 		}
 
 		private void SendItems()
 		{
 			List<Item> items;
-			lock (m_items)
+			lock (m_lock)
 			{
 				if (m_items.Count == 0)
 					return;

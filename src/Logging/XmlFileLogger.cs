@@ -89,6 +89,7 @@ namespace caltatra.DevTools.Logging
 
 		private List<Item> m_items = new List<Item>();
 		private LogFiles m_files = new LogFiles();
+		private object m_lock = new object();
 		private ManualResetEvent m_wake = new ManualResetEvent(false);
 		private Thread m_thread;
 		private string m_element;
@@ -174,7 +175,7 @@ namespace caltatra.DevTools.Logging
 				return;
 
 			bool first;
-			lock (m_items)
+			lock (m_lock)
 			{
 				first = m_items.Count == 0;
 				m_items.Add(_item);
@@ -205,12 +206,13 @@ namespace caltatra.DevTools.Logging
 				m_wake.WaitOne(ThreadIdleTime_ms);
 				WriteItems();
 			}
+			WriteItems();
 		}
 
 		private void WriteItems()
 		{
 			List<Item> items;
-			lock (m_items)
+			lock (m_lock)
 			{
 				if (m_items.Count == 0)
 					return;
@@ -260,7 +262,7 @@ namespace caltatra.DevTools.Logging
 			catch
 			{
 				// the items stay for the next try
-				lock (m_items)
+				lock (m_lock)
 				{
 					m_items.InsertRange(0, items);
 				}
