@@ -11,6 +11,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		/// </summary>
 		public abstract class WaitTime
 		{
+			/// <summary>
+			/// The time in milliseconds.
+			/// </summary>
 			public int Milliseconds;
 		}
 
@@ -19,6 +22,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		/// </summary>
 		public class MaxWaitTime : WaitTime
 		{
+			/// <summary>
+			/// At most _milliseconds for the answer.
+			/// </summary>
 			public MaxWaitTime(int _milliseconds)
 			{
 				Milliseconds = _milliseconds;
@@ -30,6 +36,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		/// </summary>
 		public class FixedWaitTime : WaitTime
 		{
+			/// <summary>
+			/// Always _milliseconds.
+			/// </summary>
 			public FixedWaitTime(int _milliseconds)
 			{
 				Milliseconds = _milliseconds;
@@ -42,8 +51,19 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		/// </summary>
 		public class ErrorHandling
 		{
+			/// <summary>
+			/// Send the failed command again.
+			/// </summary>
 			public bool RepeatCommand;
+
+			/// <summary>
+			/// Without RepeatCommand: go on with the next command; else the list stops.
+			/// </summary>
 			public bool GoOnWithNext;
+
+			/// <summary>
+			/// Raise the failed result.
+			/// </summary>
 			public bool RaiseEvent;
 
 			/// <summary>
@@ -63,8 +83,14 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		/// </summary>
 		public class Compare
 		{
+			/// <summary>
+			/// The expected answer data.
+			/// </summary>
 			public byte[] Bytes;
 
+			/// <summary>
+			/// The answer data must equal _bytes.
+			/// </summary>
 			public Compare(byte[] _bytes)
 			{
 				Bytes = _bytes;

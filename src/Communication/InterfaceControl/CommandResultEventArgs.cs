@@ -9,7 +9,14 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 	/// </summary>
 	public class CommandResultEventArgs : EventArgs
 	{
+		/// <summary>
+		/// The name of the command.
+		/// </summary>
 		public string OperationName;
+
+		/// <summary>
+		/// 0 = OK; else the answer's STATUS, 0x3F (no answer) or 0xFE (port failed).
+		/// </summary>
 		public byte Result;
 
 		/// <summary>

@@ -14,6 +14,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 	/// </summary>
 	public class InterfaceControl
 	{
+		/// <summary>
+		/// The handler of CommandResultChanged.
+		/// </summary>
 		public delegate void CommandResultEventHandler(object sender, CommandResultEventArgs e);
 
 		/// <summary>
@@ -26,6 +29,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		private const byte RESULT_PORT_FAILED = 0xFE;
 		private const int DEFAULT_WAIT_MS = 300;
 
+		/// <summary>
+		/// The port and the addresses; RemotePCanAddr may be changed between commands.
+		/// </summary>
 		public ReaderConnectionSettings ConnectionSettings;
 
 		private System.IO.Ports.SerialPort m_Port;
@@ -37,6 +43,9 @@ namespace caltatra.DevTools.Communication.InterfaceControl
 		private bool m_TraceFrames;
 		private volatile bool m_Dispose;
 
+		/// <summary>
+		/// Nothing is opened yet: OpenPort, then StartCommunicationThread.
+		/// </summary>
 		public InterfaceControl(ReaderConnectionSettings _connectionSettings)
 		{
 			ConnectionSettings = _connectionSettings;
