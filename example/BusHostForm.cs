@@ -25,16 +25,9 @@ namespace BusHost
 			m_TextBox.ReadOnly = true;
 			m_TextBox.Dock = DockStyle.Fill;
 			Controls.Add(m_TextBox);
-		}
 
-		/// <summary>
-		/// Creates the controller from the settings files, hands it the text box and the program
-		/// information, and starts detection.
-		/// </summary>
-		protected override void OnLoad(EventArgs e)
-		{
-			base.OnLoad(e);
-
+			// Creates the controller from the settings files (it throws when its port cannot open) and
+			// hands it the text box and the program information.
 			PCanLoggingSettings loggingSettings = PCanLoggingSettings.Load();
 			m_Controller = new PCanBusController(PCanSettings.Load(), loggingSettings, UdpListenerSettings.Load());
 
@@ -51,16 +44,20 @@ namespace BusHost
 			{
 				m_Controller.ProcessLogger.LogUdp.SetGeneralInfo(m_Controller.LocalPcanAddress, generalInfo);
 			}
+		}
 
+		/// <summary>
+		/// Starts detection once the window is there.
+		/// </summary>
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
 			m_Controller.Initialize();
 		}
 
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
-			if (m_Controller != null)
-			{
-				m_Controller.Dispose();
-			}
+			m_Controller.Dispose();
 			base.OnFormClosed(e);
 		}
 	}
