@@ -441,6 +441,7 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				{
 					if (ReaderDetectedList.Count >= this.m_PCanSettings.DetectSkip.MaxNumDevices)
 					{
+						this.m_RFIDReader.ConnectionSettings.RemotePCanAddr = this.m_RFIDReader.ConnectionSettings.LocalPCanAddr;
 						StartScanProcess();
 						return;
 					}
