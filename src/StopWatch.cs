@@ -116,7 +116,7 @@ namespace caltatra.DevTools
                         }
                     }
                 }
-                return watchInfos.Count -1;
+                return _multiClock ? watchInfos.Count - 1 : 0;
             }
             static public int Start()
             {

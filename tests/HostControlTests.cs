@@ -287,6 +287,10 @@ namespace caltatra.DevTools.Tests
 			Assert.InRange(StopWatch.Extended.Duration(0), 0.09, 0.3);
 			StopWatch.Extended.Reset();
 			Assert.Throws<ArgumentOutOfRangeException>(() => StopWatch.Extended.Duration());
+			StopWatch.Extended.Start(true);
+			StopWatch.Extended.Start(true);
+			Assert.Equal(0, StopWatch.Extended.Start());
+			StopWatch.Extended.Reset();
 		}
 	}
 }

@@ -45,6 +45,7 @@ namespace caltatra.DevTools.Tests
 			Assert.True(text.Save());
 			XmlLoggingSettings xml = new XmlLoggingSettings();
 			xml.DocumentName = "Doc";
+			xml.FileMaxDuration = System.TimeSpan.FromHours(25);
 			Assert.True(xml.Save());
 
 			Assert.Equal("01100200", PCanSettings.Load().HostAddress_HEX);
@@ -56,6 +57,7 @@ namespace caltatra.DevTools.Tests
 			Assert.Equal(123, ScreenLoggingSettings.Load().MaxTextLength);
 			Assert.Equal("a;b", TextFileLoggingSettings.Load().FileHeader);
 			Assert.Equal("Doc", XmlLoggingSettings.Load().DocumentName);
+			Assert.Equal(System.TimeSpan.FromHours(25), XmlLoggingSettings.Load().FileMaxDuration);
 		}
 
 		[Fact]

@@ -30,7 +30,7 @@ namespace caltatra.DevTools.HostControl.Settings
 
         /// <summary>
         /// Not serialized; the hours, minutes and seconds fields carry the value instead, so only
-        /// whole seconds under one day survive a save.
+        /// whole seconds survive a save.
         /// </summary>
         [System.Xml.Serialization.XmlIgnore()]
         public TimeSpan FileMaxDuration
@@ -41,9 +41,8 @@ namespace caltatra.DevTools.HostControl.Settings
             }
             set
             {
-                // Days and milliseconds of the assigned span are dropped, e.g. 1 day 2 h 3 min
-                // becomes 2 h 3 min.
-                FileMaxDurationHours = value.Hours;
+                // Hours are taken from TotalHours, so spans of a day or more keep their full length.
+                FileMaxDurationHours = (int)value.TotalHours;
                 FileMaxDurationMinutes = value.Minutes;
                 FileMaxDurationSeconds = value.Seconds;
             }
