@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -15,70 +14,12 @@ namespace caltatra.DevTools.Logging
 	/// once more when disposed. Each file is one XML document with the root DocumentName, the
 	/// general information first; it stays well-formed after each write.
 	/// </summary>
-	public class XmlFileLogger
+	public class XmlFileLogger : FileLogger
 	{
-		/// <summary>
-		/// The folder of the log files, ending in a separator.
-		/// </summary>
-		public string LoggingPath;
-		/// <summary>
-		/// Time between two writes, in ms.
-		/// </summary>
-		public int ThreadIdleTime_ms;
-		/// <summary>
-		/// A new file is started when a write would make the current one longer (bytes; 0: no limit).
-		/// </summary>
-		public int File_MAXLENGTH;
-		/// <summary>
-		/// Maximum size in bytes of all log files in LoggingPath (0: no limit).
-		/// </summary>
-		public int Folder_MAXSIZE;
-		/// <summary>
-		/// True to delete the oldest files when the folder is full; false to stop writing.
-		/// </summary>
-		public bool Folder_OverwriteWhenFull;
-		/// <summary>
-		/// A new file is started when the current one is older (zero: no limit).
-		/// </summary>
-		public TimeSpan FileMaxTimeDuration;
-		/// <summary>
-		/// True to write into a sub-folder a day (yyyy_MM_dd).
-		/// </summary>
-		public bool FolderNewEachDay;
-		/// <summary>
-		/// The file name; {0} is the time the file is started, formatted by FileDateTimeStrFormat.
-		/// </summary>
-		public string FileNameStrFormat;
-		/// <summary>
-		/// The format of the time in the file name.
-		/// </summary>
-		public string FileDateTimeStrFormat;
-		/// <summary>
-		/// The file extension, with its dot.
-		/// </summary>
-		public string FileExtension;
 		/// <summary>
 		/// The name of the root element of each file.
 		/// </summary>
 		public string DocumentName;
-		/// <summary>
-		/// True to blink the LED when objects are written.
-		/// </summary>
-		public bool LedBlinkWhenLogged;
-		/// <summary>
-		/// True to keep the LED on while there are objects to write.
-		/// </summary>
-		public bool LedOnWhenDataToLog;
-		/// <summary>
-		/// The LED of this logger.
-		/// </summary>
-		public LEDControl.LEDs LED;
-		/// <summary>
-		/// Written first into each file when set.
-		/// </summary>
-		public GeneralProgramInformation GeneralInfo;
-
-		protected volatile bool m_dispose;
 
 		// an element start (Name set) or the XML of an object
 		private class Item
@@ -88,10 +29,7 @@ namespace caltatra.DevTools.Logging
 		}
 
 		private List<Item> m_items = new List<Item>();
-		private LogFiles m_files = new LogFiles();
 		private object m_lock = new object();
-		private ManualResetEvent m_wake = new ManualResetEvent(false);
-		private Thread m_thread;
 		private string m_element;
 		private string m_tail;
 		private string m_root;
@@ -100,19 +38,9 @@ namespace caltatra.DevTools.Logging
 		/// A logger into the program's folder, not started.
 		/// </summary>
 		public XmlFileLogger()
+			: base(".xml")
 		{
-			LoggingPath = Folder.SpecialFolders.Application;
-			ThreadIdleTime_ms = 5000;
-			File_MAXLENGTH = 1024 * 1024 * 10;
-			Folder_MAXSIZE = 0;
-			Folder_OverwriteWhenFull = false;
-			FileMaxTimeDuration = TimeSpan.FromHours(1);
-			FolderNewEachDay = false;
-			FileNameStrFormat = "log_{0}";
-			FileDateTimeStrFormat = "yyyy_MM_dd__HH_mm_ss";
-			FileExtension = ".xml";
 			DocumentName = "NewDocument";
-			LED = LEDControl.LEDs.LEDRed;
 		}
 
 		/// <summary>
@@ -121,20 +49,6 @@ namespace caltatra.DevTools.Logging
 		public void StartDocument(string _documentName)
 		{
 			DocumentName = _documentName;
-		}
-
-		/// <summary>
-		/// Starts the writing thread (once; not after Dispose).
-		/// </summary>
-		public void StartLogging()
-		{
-			if (m_dispose || m_thread != null)
-				return;
-
-			m_thread = new Thread(ThreadWrite);
-			m_thread.Name = "XmlFileLoggerThread";
-			m_thread.IsBackground = true;
-			m_thread.Start();
 		}
 
 		/// <summary>
@@ -156,17 +70,6 @@ namespace caltatra.DevTools.Logging
 			Item item = new Item();
 			item.Xml = ToXml(_obj);
 			Add(item);
-		}
-
-		/// <summary>
-		/// Writes what is left and ends the thread; what is added later is dropped.
-		/// </summary>
-		public void Dispose()
-		{
-			m_dispose = true;
-			m_wake.Set();
-			if (m_thread != null && m_thread != Thread.CurrentThread)
-				m_thread.Join();
 		}
 
 		private void Add(Item _item)
@@ -199,17 +102,7 @@ namespace caltatra.DevTools.Logging
 			return sb.Append("\r\n").ToString();
 		}
 
-		private void ThreadWrite()
-		{
-			while (!m_dispose)
-			{
-				m_wake.WaitOne(ThreadIdleTime_ms);
-				WriteItems();
-			}
-			WriteItems();
-		}
-
-		private void WriteItems()
+		protected override void Write()
 		{
 			List<Item> items;
 			lock (m_lock)
