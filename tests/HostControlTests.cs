@@ -22,7 +22,7 @@ namespace caltatra.DevTools.Tests
 		[DllImport("drvlib_app.dll")] static extern IntPtr GPIO_AllocSpace();
 		[DllImport("drvlib_app.dll")] static extern bool GPIO_Get_Pin(IntPtr _regs, byte _pin);
 
-		private static bool Pin(LEDControl.LEDs _led)
+		internal static bool Pin(LEDControl.LEDs _led)
 		{
 			return GPIO_Get_Pin(GPIO_AllocSpace(), (byte)_led);
 		}

@@ -247,6 +247,8 @@ namespace caltatra.DevTools.Tests
 			logger.AddObject(new RemoteHostToSend());
 			Assert.True(Host.WaitFor(() => Files().Length == 1 && File.ReadAllText(Files()[0]).Contains("11001")));
 			logger.AddObject(new RemoteHostToSend());
+			// written by the thread's next round, not by Dispose at once, so the file name (HHmmss_fff) differs
+			Assert.True(Host.WaitFor(() => Files().Length == 2));
 			logger.Dispose();
 
 			string[] files = Files();

@@ -193,9 +193,23 @@ namespace caltatra.DevTools.Tests
 			Until(() => Logged("HOST_STARTUP").Count == 1);
 			Assert.Equal("00000000/" + m_listenerPort, Logged("HOST_STARTUP")[0]);
 
+			m_controller.Dispose();
+			m_controller = null;
+			Thread.Sleep(300);
+			Action lightsOut = () =>
+			{
+				LEDControl.TurnLEDoff(LEDControl.LEDs.LEDGreen);
+				LEDControl.TurnLEDoff(LEDControl.LEDs.LEDRed);
+				Until(() => !HostControlTests.Pin(LEDControl.LEDs.LEDGreen) && !HostControlTests.Pin(LEDControl.LEDs.LEDRed));
+			};
+			lightsOut();
+
 			File.Delete(Path.Combine(Environment.CurrentDirectory, "COM69"));
 			Assert.Throws<ArgumentException>(() => new PCanBusController(Settings("COM69", 4), Logging(), Listener()));
 			Until(() => Logged("HOST_STARTUP_FAILED").Contains("00000000"));
+			// the failed start lights both LEDs after 5 s; they are put out again for the LED tests
+			Until(() => HostControlTests.Pin(LEDControl.LEDs.LEDGreen) && HostControlTests.Pin(LEDControl.LEDs.LEDRed));
+			lightsOut();
 		}
 
 		[Fact]
