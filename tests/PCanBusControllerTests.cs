@@ -277,6 +277,13 @@ namespace caltatra.DevTools.Tests
 			Until(() => Logged("DETECT_START").Count == 2 && CountAfterLast("DETECT_START", "HOST_HEARTBEAT") >= 1);
 			Assert.Equal(new uint[] { 0x101, 0x102, 0x300 }, Detected());
 			Assert.Single(Results("DETECT 0000FF00"));
+
+			// a skip range up to FF ends the walk at the end of the PBCs
+			m_controller.SkipDetect_ClearInformation();
+			m_controller.SkipDetect_AddSkipAddresses(0x03, 0xFF);
+			OnBusThread(() => { lock (m_readers) m_readers.Clear(); m_controller.Initialize(); });
+			Until(() => Logged("DETECT_START").Count == 3 && CountAfterLast("DETECT_START", "HOST_HEARTBEAT") >= 1);
+			Assert.Equal(new uint[] { 0x101, 0x102, 0x200 }, Detected());
 		}
 
 		[Fact]
@@ -365,8 +372,6 @@ namespace caltatra.DevTools.Tests
 		{
 			Start("COM68", 4);
 			m_controller.UdpMessageReceived += cmd => cmd == "HELLO" ? new[] { "HELLO", "THERE" } : null;
-			m_controller.Initialize();
-			Until(() => Logged("HOST_HEARTBEAT").Count >= 1);
 
 			using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 			{
@@ -380,6 +385,11 @@ namespace caltatra.DevTools.Tests
 					return Enumerable.Range(0, count).Select(i => MssUdpMessage.FromPacketString(ASCII.FromByteArray(client.Receive(ref from)))).ToList();
 				};
 				Func<string, string> hex = text => HEXString.FromByteArray(ASCII.ToByteArray(text));
+
+				// before any detection the bus holds the host alone, and a restart starts the detection
+				Assert.Equal("00000000", ask("GET_BUS_INFO", "", 1)[0].UDP_DataStr);
+				Assert.Equal("00000000", ask("RESTART_BUS", "", 1)[0].UDP_DataStr);
+				Until(() => Logged("HOST_HEARTBEAT").Count >= 1);
 
 				foreach (string cmd in new[] { "SYS HW", "GET_BUS_INFO" })
 				{
@@ -397,7 +407,7 @@ namespace caltatra.DevTools.Tests
 				Assert.Equal("00000200,NewDoor         ", ask("SET_FRIENDLY_NAME", "00000200,NewDoor", 1)[0].UDP_DataStr);
 				Assert.Equal("00000300,Barn            ", ask("SET_LOCATION_NAME", "00000300,Barn", 1)[0].UDP_DataStr);
 				Assert.Equal("00000000", ask("RESTART_BUS", "", 1)[0].UDP_DataStr);
-				Until(() => Results("START_DETECT").Count == 1 && m_controller.ReaderDetectedList.Count == 4);
+				Until(() => Results("START_DETECT").Count == 2 && m_controller.ReaderDetectedList.Count == 4);
 				List<MssUdpMessage> renamed = ask("GET_BUS_INFO", "", 6);
 				Assert.Contains(hex("NewDoor         "), renamed[4].UDP_DataStr);
 				Assert.Contains(hex("Barn            "), renamed[5].UDP_DataStr);

@@ -74,6 +74,11 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				ProcessLogger.LogEvent("HOST_STARTUP_FAILED", String.Format("{0:X8}", readerSettings.LocalPCanAddr));
 				ProcessLogger.Dispose();
 
+				if(m_RFIDReader != null)
+				{
+					m_RFIDReader.Dispose();
+				}
+
 				LEDControl.TurnLEDon(LEDControl.LEDs.LEDGreen, TimeSpan.FromSeconds(5));
 				LEDControl.TurnLEDon(LEDControl.LEDs.LEDRed, TimeSpan.FromSeconds(5));
 
@@ -366,7 +371,7 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 			commandList.Add(new Command("START_DETECT"));
 
 			this.m_CurrentScanningDevicePointer = 0;
-			if(ReaderDetectedList.Count > 0)
+			if(ReaderDetectedList != null && ReaderDetectedList.Count > 0)
 			{
 				this.m_RFIDReader.ConnectionSettings.RemotePCanAddr = ReaderDetectedList[m_CurrentScanningDevicePointer].PCanAddress;
 			}
@@ -487,7 +492,7 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				{
 					if ((byte)((nextAddr & 0x0000FF00) >> 8) >= addrSkip.GetFirstToSkip())
 					{
-						while ((byte)((nextAddr & 0x0000FF00) >> 8) <= addrSkip.GetLastToSkip())
+						while ((byte)((nextAddr & 0x0000FF00) >> 8) <= addrSkip.GetLastToSkip() && (nextAddr & 0xFFFF0000) == (this.m_RFIDReader.ConnectionSettings.LocalPCanAddr & 0xFFFF0000))
 						{
 							nextAddr += 0x00000100;
 						}
@@ -544,16 +549,22 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				answerList.Add(_udpCMD);
 				answerList.Add(String.Format("{0:X8}", this.m_RFIDReader.ConnectionSettings.LocalPCanAddr));
 
-				foreach(PCanBusPbcInformationEventArgs pbc in this.PbcDetectedList)
+				if(this.PbcDetectedList != null)
 				{
-					answerList.Add("PBC_DETECT");
-					answerList.Add(pbc.GetUdpString());
+					foreach(PCanBusPbcInformationEventArgs pbc in this.PbcDetectedList)
+					{
+						answerList.Add("PBC_DETECT");
+						answerList.Add(pbc.GetUdpString());
+					}
 				}
 
-				foreach(PCanBusReaderInformationEventArgs reader in this.ReaderDetectedList)
+				if(this.ReaderDetectedList != null)
 				{
-					answerList.Add("READER_DETECT");
-					answerList.Add(reader.GetUdpString());
+					foreach(PCanBusReaderInformationEventArgs reader in this.ReaderDetectedList)
+					{
+						answerList.Add("READER_DETECT");
+						answerList.Add(reader.GetUdpString());
+					}
 				}
 
 				return answerList.ToArray();
@@ -607,7 +618,7 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				Command commandIn = new Command(_udpCMD, ProtocolCommands.getPCanCommand(UInt32.Parse(valArrayASCII[0], System.Globalization.NumberStyles.HexNumber), this.m_RFIDReader.ConnectionSettings.LocalPCanAddr, ProtocolCommands.get3000Command(0xE2, dataBytes.ToArray(), true)));
 				CommandResultEventArgs cmdResultEventArgs = this.m_RFIDReader.SendAndReceive(commandIn, UInt32.Parse(valArrayASCII[0], System.Globalization.NumberStyles.HexNumber));
 
-				if (cmdResultEventArgs.Result == 0)
+				if (cmdResultEventArgs != null && cmdResultEventArgs.Result == 0)
 				{
 					answerList.Add(_udpCMD);
 					answerList.Add(valArrayASCII[0] + "," + valArrayASCII[1]);
@@ -637,7 +648,7 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 				Command commandIn = new Command(_udpCMD, ProtocolCommands.getPCanCommand(UInt32.Parse(valArrayASCII[0], System.Globalization.NumberStyles.HexNumber), this.m_RFIDReader.ConnectionSettings.LocalPCanAddr, ProtocolCommands.get3000Command(0xE2, dataBytes.ToArray(), true)));
 				CommandResultEventArgs cmdResultEventArgs = this.m_RFIDReader.SendAndReceive(commandIn, UInt32.Parse(valArrayASCII[0], System.Globalization.NumberStyles.HexNumber));
 
-				if (cmdResultEventArgs.Result == 0)
+				if (cmdResultEventArgs != null && cmdResultEventArgs.Result == 0)
 				{
 					answerList.Add(_udpCMD);
 					answerList.Add(valArrayASCII[0] + "," + valArrayASCII[1]);

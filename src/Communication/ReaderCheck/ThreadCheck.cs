@@ -12,8 +12,8 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 {
 	/// <summary>
 	/// Runs one background worker for the lifetime of the object. StartChecking, Cancel and Dispose
-	/// only set volatile flags, and the worker polls them, so none of these calls block or touch
-	/// the port themselves.
+	/// only set volatile flags, and the worker polls them, so none of these calls touch the port
+	/// themselves; StartChecking waits only while the worker ends a completed check.
 	/// </summary>
 	public class ThreadCheck
 	{
@@ -34,6 +34,8 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 		private volatile RequestInfo m_reqInfo = null;
 
 		private volatile int m_autoProtocol;
+
+		private readonly object m_requestLock = new object();
 
 		private Thread m_checkThread;
 
@@ -110,9 +112,12 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 		/// </summary>
 		public void StartChecking(RequestInfo _reqInfo)
 		{
-			m_reqInfo = _reqInfo;
-			m_autoProtocol = 3;
-			m_checking = true;
+			lock (m_requestLock)
+			{
+				m_reqInfo = _reqInfo;
+				m_autoProtocol = 3;
+				m_checking = true;
+			}
 		}
 
 		/// <summary>
@@ -161,6 +166,7 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 							m_reqInfo.SerialPort.Close();
 						}
 						m_checking = false;
+						sendRequest = true;
 					}
 					if (sendRequest)
 					{
@@ -370,9 +376,12 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 												catch
 												{
 												}
-												m_checking = false;
-												m_reqInfo.SerialPort.Close();
-												m_reqInfo = null;
+												lock (m_requestLock)
+												{
+													m_checking = false;
+													m_reqInfo.SerialPort.Close();
+													m_reqInfo = null;
+												}
 												sendRequest = true;
 												Tracer.WriteLine("CheckAnswerThread: Procedure completed");
 												continue;
@@ -441,9 +450,12 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 									}
 									// Stops checking and releases the port. The next check needs a
 									// new StartChecking with a new request.
-									m_checking = false;
-									m_reqInfo.SerialPort.Close();
-									m_reqInfo = null;
+									lock (m_requestLock)
+									{
+										m_checking = false;
+										m_reqInfo.SerialPort.Close();
+										m_reqInfo = null;
+									}
 									sendRequest = true;
 									Tracer.WriteLine("CheckAnswerThread: Procedure completed");
 									continue;
@@ -740,7 +752,7 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 							}
 							// Here the first byte is the length and the frame spans length + 1
 							// bytes, ending in a reversed two-byte CRC.
-							if (list[1] == 10 && list[0] <= list.Count)
+							if (list[1] == 10 && list[0] + 1 <= list.Count)
 							{
 								list2.AddRange(list.GetRange(0, list[0] + 1).ToArray());
 								if (CheckCRC(4098, list2.GetRange(0, list2.Count - 2).ToArray(), list2.GetRange(list2.Count - 2, 2).ToArray()))
