@@ -40,6 +40,7 @@ namespace caltatra.DevTools.Tests
 			Assert.False(ext.ShortRecord);
 			Assert.Equal(300, ext.PayloadBytes.Length);
 			Assert.Equal("http://x.org/a", back.GetRecordAt(4).GetTypeString());
+			Assert.Equal("", msg.GetRecordAt(4).GetPayloadString());   // built with no payload
 			Assert.True(back.GetRecordAt(0).MessageBegin && !back.GetRecordAt(0).MessageEnd);
 			Assert.True(!back.GetRecordAt(4).MessageBegin && back.GetRecordAt(4).MessageEnd);
 			Assert.Null(back.GetRecordAt(5));
@@ -55,6 +56,15 @@ namespace caltatra.DevTools.Tests
 			Assert.Equal(new[] { true, true, false }, new[] { parts[0].ChunkFlag, parts[1].ChunkFlag, parts[2].ChunkFlag });
 			Assert.Equal(new byte[] { 0x02, 0x06, 0x06 }, new[] { parts[0].Tnf, parts[1].Tnf, parts[2].Tnf });
 			Assert.Equal("abcdef", parts[0].GetPayloadString() + ASCII.FromByteArray(parts[1].PayloadBytes) + ASCII.FromByteArray(parts[2].PayloadBytes));
+
+			// a long record (SR clear) with a 2-byte payload keeps its form: C2 01 00000002 "a" "xy"
+			byte[] longForm = { 0x03, 0x09, 0xC2, 0x01, 0x00, 0x00, 0x00, 0x02, 0x61, 0x78, 0x79 };
+			Assert.Equal("a", new NdefMessage(longForm).GetRecordAt(0).GetTypeString());
+			Assert.Equal(longForm, new NdefMessage(longForm).ToByteArray());
+
+			// a bad record (TNF 7 after a Text record) or a value shorter than its length is an error
+			Assert.Throws<System.ArgumentException>(() => new NdefMessage(new byte[] { 0x03, 0x0A, 0x91, 0x01, 0x01, 0x54, 0x00, 0x57, 0x00, 0x00, 0x00, 0x00 }));
+			Assert.ThrowsAny<System.ArgumentException>(() => new NdefMessage(new byte[] { 0x03, 0x05, 0xD2, 0x01, 0x01, 0x61 }));
 		}
 
 		[Theory]

@@ -64,8 +64,8 @@ namespace caltatra.DevTools.DataStructures
         public NdefMessage(byte[] _messageBytes)
             : this()
         {
-            // Checks only that tag and length byte exist; a three-byte length is read below
-            // without checking that bytes 2 and 3 are present.
+            // Checks that tag and length byte exist; the three-byte length is checked below once
+            // 0xFF is seen.
             if (_messageBytes.Length < 2)
                 throw new ArgumentException("Not enough bytes to contain an NDEF Message");
 
@@ -76,6 +76,9 @@ namespace caltatra.DevTools.DataStructures
 
             if (_messageBytes[1] == 0xFF)
             {
+                if (_messageBytes.Length < 4)
+                    throw new ArgumentException("Not enough bytes to contain an NDEF Message");
+
                 // Three-byte form, e.g. 0xFF 0x01 0x00 gives l = 256.
                 l = _messageBytes[2] * 256 + _messageBytes[3];
             }
@@ -84,9 +87,8 @@ namespace caltatra.DevTools.DataStructures
                 l = _messageBytes[1];
             }
 
-            // Compares against the whole input, tag included, so it does not prove that l bytes
-            // follow the length field itself.
-            if (_messageBytes.Length - 1 < l)
+            // The l value bytes must follow the tag and the one- or three-byte length field.
+            if (_messageBytes.Length - (_messageBytes[1] == 0xFF ? 4 : 2) < l)
                 throw new ArgumentException("Not enough bytes to complete NDEF MEssage! Expected >= " + l);
 
             // Copies the input so the TLV header can be stripped without touching the caller's
@@ -96,10 +98,8 @@ namespace caltatra.DevTools.DataStructures
             by.AddRange(_messageBytes);
 
             by.RemoveAt(0);
-            // The header size is picked from the decoded length, not from the 0xFF marker, so this
-            // matches only when a length of 255 or more was written in the three-byte form, as
-            // ToByteArray does.
-            if (l < 0xFF)
+            // The header size is picked from the 0xFF marker, as the length was read above.
+            if (_messageBytes[1] != 0xFF)
             {
                 by.RemoveAt(0);
             }
@@ -108,15 +108,9 @@ namespace caltatra.DevTools.DataStructures
                 by.RemoveRange(0, 3);
             }
 
-            // Any parse failure leaves the message with whatever records were added before it,
-            // possibly none, and no exception reaches the caller.
-            try
-            {
-                // Only the first l value bytes are parsed; anything after the TLV value, such as a
-                // terminator TLV, is ignored.
-                RecordList.AddRange(NdefRecord.GetRecords(by.GetRange(0, l).ToArray()));
-            }
-            catch { }
+            // Only the first l value bytes are parsed; anything after the TLV value, such as a
+            // terminator TLV, is ignored. A record that cannot be parsed throws to the caller.
+            RecordList.AddRange(NdefRecord.GetRecords(by.GetRange(0, l).ToArray()));
         }
 
         /// <summary>

@@ -399,13 +399,14 @@ namespace caltatra.DevTools.DataStructures
         /// <returns></returns>
         public string GetPayloadString()
         {
-            // Unsupported TNFs and types return an empty string; PayloadBytes must not be null, or
-            // AddRange throws.
+            // Unsupported TNFs and types return an empty string; a null payload (absolute URI,
+            // empty record) is read as an empty one.
             string s = "";
 
             List<byte> by = new List<byte>();
 
-            by.AddRange(PayloadBytes);
+            if (PayloadBytes != null)
+                by.AddRange(PayloadBytes);
 
             switch (Header.Tnf)
             {
@@ -417,6 +418,7 @@ namespace caltatra.DevTools.DataStructures
                             {
                                 // The text status byte: bit 7 selects UTF-16 when set and UTF-8
                                 // when clear; the low 6 bits give the language code length.
+                                // UTF-16 is big-endian unless a byte-order mark says otherwise.
                                 byte _status = by[0];
                                 by.RemoveAt(0);
 
@@ -425,7 +427,7 @@ namespace caltatra.DevTools.DataStructures
                                 if ((_status & 0b10000000) == 0)
                                     s = Encoding.UTF8.GetString(by.ToArray(), 0, by.Count);
                                 else
-                                    s = Encoding.Unicode.GetString(by.ToArray(), 0, by.Count);
+                                    s = new System.IO.StreamReader(new System.IO.MemoryStream(by.ToArray()), Encoding.BigEndianUnicode, true).ReadToEnd();
                                 break;
                             }
                         case "U":
@@ -566,25 +568,16 @@ namespace caltatra.DevTools.DataStructures
             uint _recordLength = 0;
 
             // Records are taken one after another from the front of the list until the bytes run
-            // out.
+            // out; a bad record throws to the caller.
             while (_messageArray.Count > 0)
             {
-                try
-                {
-                    // Throws if the remaining bytes are too short for a header.
-                    _recordLength = GetRecordLength(_messageArray.ToArray());
+                // Throws if the remaining bytes are too short for a header.
+                _recordLength = GetRecordLength(_messageArray.ToArray());
 
-                    // Throws if the bytes end partway through a record, or if the record breaks a
-                    // TNF rule.
-                    _result.Add(new NdefRecord(_messageArray.GetRange(0, (int)_recordLength).ToArray()));
-                    _messageArray.RemoveRange(0, (int)_recordLength);
-                }
-                catch
-                {
-                    // Parsing stops at the first bad record; the records read before it are
-                    // returned without any error.
-                    break;
-                }
+                // Throws if the bytes end partway through a record, or if the record breaks a
+                // TNF rule.
+                _result.Add(new NdefRecord(_messageArray.GetRange(0, (int)_recordLength).ToArray()));
+                _messageArray.RemoveRange(0, (int)_recordLength);
             }
 
             return _result.ToArray();

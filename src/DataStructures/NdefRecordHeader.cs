@@ -255,13 +255,12 @@ namespace caltatra.DevTools.DataStructures
             }
             // Lengths
             TypeLength = _recordBytes[1];
-            // Assigning PayloadLength goes through the setter, which derives ShortRecord again
-            // from the value; a long-form header carrying a length of 255 or less therefore
-            // reports HeadByteLength for the short form.
+            // The length is stored past the PayloadLength setter, which would derive ShortRecord
+            // again from the value; a long-form header carrying a length of 255 or less stays long.
             if (ShortRecord)
-                PayloadLength = _recordBytes[2];
+                m_PayloadLength = _recordBytes[2];
             else
-                PayloadLength = (uint)(_recordBytes[2] * 16777216u +
+                m_PayloadLength = (uint)(_recordBytes[2] * 16777216u +
                                         _recordBytes[3] * 65536u +
                                         _recordBytes[4] * 256u +
                                         _recordBytes[5]);
@@ -279,9 +278,9 @@ namespace caltatra.DevTools.DataStructures
             // input then throws IndexOutOfRangeException.
             if (IdLengthPresent)
             {
-                // A value of 0 here clears IdLengthPresent, so HeadByteLength then leaves out the
-                // ID length byte that is actually present.
-                IdLength = _recordBytes[si];
+                // Stored past the IdLength setter, which would clear IdLengthPresent for a value of
+                // 0 and so leave the ID length byte that is present out of HeadByteLength.
+                m_IdLength = _recordBytes[si];
             }
         }
 

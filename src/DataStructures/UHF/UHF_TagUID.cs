@@ -26,13 +26,13 @@ namespace caltatra.DevTools.DataStructures.UHF
             {
                 DataIdentifier = regDataId.Match(_UID).Value;
 
-                // This takes the text after the identifier's length, which assumes the match
-                // begins at index 0.
-                String rest = _UID.Substring(DataIdentifier.Length, _UID.Length - DataIdentifier.Length);
+                // This takes the text after the identifier, wherever the match begins.
+                int restStart = regDataId.Match(_UID).Index + DataIdentifier.Length;
+                String rest = _UID.Substring(restStart, _UID.Length - restStart);
                 // The first character after the identifier decides the code length: digits or A–J
-                // give 1 character, K gives 3, L–U give 2, anything above U gives 3. Characters
-                // below '0' throw.
-                if (rest[0] >= '0')
+                // give 1 character, K gives 3, L–U give 2, anything above U gives 3. No character
+                // or characters below '0' throw.
+                if (rest.Length > 0 && rest[0] >= '0')
                 {
                     if (rest[0] <= '9')
                     {//1 letter IAC

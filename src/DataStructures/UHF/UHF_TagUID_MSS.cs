@@ -29,6 +29,10 @@ namespace caltatra.DevTools.DataStructures.UHF
                 throw new ArgumentException("CompanyID MUST be \"MICS\". Use \"UHF_UID class instead\"");
             }
             this.CompanyID = _uidQC.CompanyID;
+            if (_uidQC.CompanyProductInfo.Length < 2)
+            {
+                throw new ArgumentException("Not enough product info chars!");
+            }
             this.ProductGroup = _uidQC.CompanyProductInfo[0];
             this.ProductCode = _uidQC.CompanyProductInfo[1];
             this.ProductVersion = ' ';
@@ -42,6 +46,10 @@ namespace caltatra.DevTools.DataStructures.UHF
                 case 'O':
                 case 'P':
                 case 'U':
+                    if (_uidQC.CompanyProductInfo.Length < 3)
+                    {
+                        throw new ArgumentException("Not enough product info chars!");
+                    }
                     this.ProductVersion = _uidQC.CompanyProductInfo[2];
                     this.SerNum = _uidQC.CompanyProductInfo.Substring(3);
                     break;
