@@ -194,6 +194,12 @@ namespace caltatra.DevTools.Tests
 			}
 			listener.Dispose();
 			MemoryStatusChecker.Dispose();
+			// the disposed listener has let go of its port: an exclusive bind (Mono shares ports by default) succeeds
+			using (UdpClient next = new UdpClient(AddressFamily.InterNetwork))
+			{
+				next.ExclusiveAddressUse = true;
+				next.Client.Bind(new IPEndPoint(IPAddress.Any, 47261));
+			}
 		}
 
 		[Fact]
@@ -227,6 +233,16 @@ namespace caltatra.DevTools.Tests
 			start = DateTime.Now;
 			Assert.True(Host.WaitFor(() => !Pin(green)));
 			Assert.InRange((DateTime.Now - start).TotalMilliseconds, 50, 180);
+
+			// after FreeGPIO the next call sets both pins up again, off, before it switches one
+			LEDControl.TurnLEDon(LEDControl.LEDs.LEDRed);
+			Assert.True(Host.WaitFor(() => Pin(LEDControl.LEDs.LEDRed)));
+			Assert.True(LEDControl.FreeGPIO());
+			LEDControl.ToggleLED(green);
+			Assert.True(Host.WaitFor(() => Pin(green)));
+			Assert.False(Pin(LEDControl.LEDs.LEDRed));
+			LEDControl.TurnLEDoff(green);
+			Assert.True(Host.WaitFor(() => !Pin(green)));
 		}
 
 		[Fact]

@@ -103,7 +103,12 @@ namespace caltatra.DevTools.HostControl
 		}
 		public static bool FreeGPIO()
 		{
-			return GPIO_FreeSpace();
+			// Under the lock, so pending LED work sets the pins up again before it calls the driver.
+			lock (lockObject)
+			{
+				initialized		= false;
+				return GPIO_FreeSpace();
+			}
 		}
 		#endregion
 

@@ -139,18 +139,28 @@ namespace caltatra.DevTools.HostControl
                     // TryEnter skips a poll instead of blocking while a reader holds the lock.
                     if (Monitor.TryEnter(m_lockMemStatus))
                     {
-                        m_CurrentStatus = new MemStatus();
-                        // The native call expects dwLength set to the structure size before it
-                        // fills the rest.
-                        m_CurrentStatus.dwLength = Marshal.SizeOf(m_CurrentStatus);
+                        try
+                        {
+                            m_CurrentStatus = new MemStatus();
+                            // The native call expects dwLength set to the structure size before it
+                            // fills the rest.
+                            m_CurrentStatus.dwLength = Marshal.SizeOf(m_CurrentStatus);
 
-                        GlobalMemoryStatus(ref m_CurrentStatus);
-                        Monitor.Exit(m_lockMemStatus);
+                            GlobalMemoryStatus(ref m_CurrentStatus);
+                        }
+                        finally
+                        {
+                            Monitor.Exit(m_lockMemStatus);
+                        }
                     }
 
                     Thread.Sleep(m_threadIdleTime);
                 }
-                catch { }
+                catch
+                {
+                    // A failed poll waits as long as a good one, so the loop does not spin.
+                    Thread.Sleep(m_threadIdleTime);
+                }
             }
             m_threadActive = false;
         }

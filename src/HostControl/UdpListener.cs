@@ -63,6 +63,12 @@ namespace caltatra.DevTools.HostControl
             this.Enabled = false;
 
             this.MssUdpMessageReceived = null;
+
+            // the listener thread ends before its port is closed
+            if (this.m_ListenerThread != null && this.m_ListenerThread != Thread.CurrentThread)
+                this.m_ListenerThread.Join();
+            if (this.m_UdpClient != null)
+                this.m_UdpClient.Close();
         }
 
         private bool StartThread()
