@@ -91,32 +91,28 @@ namespace caltatra.DevTools
                     throw new Exception("StopWatch not supported");
 
                 long time = 0L;  
+                int index = 0;
                 StopWatch.Extended.QueryPerformanceCounter(out time);
                 if (_multiClock)
                 {
                     lock (watchInfos)
                     {
                         watchInfos.Add(new WatchInfo(time));
+                        index = watchInfos.Count - 1;
                     }
                 }
                 else
                 {
-                    if (watchInfos.Count == 0)
+                    // The count is read under the same lock, so two threads cannot both add slot 0.
+                    lock (watchInfos)
                     {
-                        lock (watchInfos)
-                        {
+                        if (watchInfos.Count == 0)
                             watchInfos.Add(new WatchInfo(time));
-                        }
-                    }
-                    else
-                    {
-                        lock (watchInfos)
-                        {
+                        else
                             watchInfos[0] = new WatchInfo(time);
-                        }
                     }
                 }
-                return _multiClock ? watchInfos.Count - 1 : 0;
+                return index;
             }
             static public int Start()
             {

@@ -63,11 +63,13 @@ namespace caltatra.DevTools.HostControl
         }
 
         /// <summary>
-        /// Disposes the shared memory checker too, even though other loggers may have started it.
+        /// Disposes the shared memory checker too, even though other loggers may have started it;
+        /// a logger made with logging disabled did not start it and leaves it running.
         /// </summary>
         public void Dispose()
         {
-            MemoryStatusChecker.Dispose();
+            if (!m_dispose)
+                MemoryStatusChecker.Dispose();
             base.Dispose();
         }
 

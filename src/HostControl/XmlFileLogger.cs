@@ -82,8 +82,10 @@ namespace caltatra.DevTools.HostControl
 
 		public void Dispose()
 		{
-			// The shared memory status checker is disposed before the base logger.
-			MemoryStatusChecker.Dispose();
+			// The shared memory status checker is disposed before the base logger (not by a
+			// disabled logger, which did not start it).
+			if (!m_dispose)
+				MemoryStatusChecker.Dispose();
 			base.Dispose ();
 		}
 

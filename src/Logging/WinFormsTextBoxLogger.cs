@@ -90,9 +90,10 @@ namespace caltatra.DevTools.Logging
                         {
                             m_textBox.Text = string.Empty;
                             this.AddGeneralInfo();
-                            m_textBox.Text += "\r\n";
+                            if (!LastLineTop)
+                                m_textBox.Text += "\r\n";
                         }
-                        else
+                        else if (!LastLineTop)
                             m_textBox.Text += "\r\n";
 
                         // Normally the line is appended and scrolled into view; with LastLineTop
