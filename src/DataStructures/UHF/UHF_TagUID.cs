@@ -30,8 +30,8 @@ namespace caltatra.DevTools.DataStructures.UHF
                 int restStart = regDataId.Match(_UID).Index + DataIdentifier.Length;
                 String rest = _UID.Substring(restStart, _UID.Length - restStart);
                 // The first character after the identifier decides the code length: digits or A–J
-                // give 1 character, K gives 3, L–U give 2, anything above U gives 3. No character
-                // or characters below '0' throw.
+                // give 1 character, K gives 3, L–U give 2, anything above U gives 3. No character,
+                // characters below '0' or a text shorter than its code throw.
                 if (rest.Length > 0 && rest[0] >= '0')
                 {
                     if (rest[0] <= '9')
@@ -46,16 +46,22 @@ namespace caltatra.DevTools.DataStructures.UHF
                     }
                     else if (rest[0] <= 'K')
                     {//3 letter IAC
+                        if (rest.Length < 3)
+                            throw new ArgumentException("Text too short for its IAC");
                         IssuingAgencyCode = rest.Substring(0, 3);
                         CompanyData = rest.Substring(3, rest.Length - 3);
                     }
                     else if (rest[0] <= 'U')
                     {//2 letter IAC
+                        if (rest.Length < 2)
+                            throw new ArgumentException("Text too short for its IAC");
                         IssuingAgencyCode = rest.Substring(0, 2);
                         CompanyData = rest.Substring(2, rest.Length - 2);
                     }
                     else
                     {//3 letter IAC
+                        if (rest.Length < 3)
+                            throw new ArgumentException("Text too short for its IAC");
                         IssuingAgencyCode = rest.Substring(0, 3);
                         CompanyData = rest.Substring(3, rest.Length - 3);
                     }
