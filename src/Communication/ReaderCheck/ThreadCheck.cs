@@ -313,8 +313,8 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 										}
 										if (m_reqInfo.IsUdpTcp)
 										{
-											byte[] pCanCommand2 = ProtocolCommands.getPCanCommand(m_reqInfo.PCanRemote, m_reqInfo.PCanRemote & 0xFFFF00FF, hwInfoRequest.ToArray());
-											byte[] udpCommand = ProtocolCommands.getUdpCommand(m_reqInfo.RemoteIP, m_reqInfo.LocalIP, m_reqInfo.LocalPort.ToString(), m_reqInfo.RemotePort.ToString(), null, pCanCommand2);
+											byte[] pCanCommand = ProtocolCommands.getPCanCommand(m_reqInfo.PCanRemote, m_reqInfo.PCanRemote & 0xFFFF00FF, hwInfoRequest.ToArray());
+											byte[] udpCommand = ProtocolCommands.getUdpCommand(m_reqInfo.RemoteIP, m_reqInfo.LocalIP, m_reqInfo.LocalPort.ToString(), m_reqInfo.RemotePort.ToString(), null, pCanCommand);
 											hwInfoRequest.Clear();
 											hwInfoRequest.AddRange(udpCommand);
 										}
@@ -538,8 +538,8 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 			{
 				try
 				{
-					byte[] array = new byte[m_reqInfo.SerialPort.BytesToRead];
-					m_reqInfo.SerialPort.Read(array, 0, m_reqInfo.SerialPort.BytesToRead);
+					byte[] discarded = new byte[m_reqInfo.SerialPort.BytesToRead];
+					m_reqInfo.SerialPort.Read(discarded, 0, m_reqInfo.SerialPort.BytesToRead);
 				}
 				catch
 				{
@@ -559,73 +559,73 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 				return null;
 			}
 			ClearInBuffer();
-			List<byte> list = new List<byte>();
+			List<byte> request = new List<byte>();
 			switch (_protocol)
 			{
 				case 2:
-					list.AddRange(new byte[3] { 1, 153, 0 });
-					list.AddRange(Checksum.GetMOD256(list));
+					request.AddRange(new byte[3] { 1, 153, 0 });
+					request.AddRange(Checksum.GetMOD256(request));
 					// Bluetooth and CAN links get one extra protocol marker byte appended after
 					// the checksum.
 					if (_reqInfo.IsBT || _reqInfo.IsPCan)
 					{
-						list.Add(34);
+						request.Add(34);
 					}
 					break;
 				case 3:
-					list.AddRange(new byte[3] { 1, 246, 0 });
-					list.AddRange(Checksum.GetCRC16(list));
+					request.AddRange(new byte[3] { 1, 246, 0 });
+					request.AddRange(Checksum.GetCRC16(request));
 					if (_reqInfo.IsBT || _reqInfo.IsPCan)
 					{
-						list.Add(51);
+						request.Add(51);
 					}
 					break;
 				case 4097:
-					list.AddRange(new byte[18]
+					request.AddRange(new byte[18]
 					{
 						128, 1, 0, 0, 0, 0, 83, 88, 0, 18,
 						0, 0, 0, 8, 0, 1, 0, 158
 					});
 					break;
 				case 4098:
-					list.AddRange(new byte[3] { 4, 10, 2 });
-					byte[] array = Checksum.GetCRC16(list);
+					request.AddRange(new byte[3] { 4, 10, 2 });
+					byte[] crc = Checksum.GetCRC16(request);
 					// Protocol 4098 carries its CRC in the opposite byte order. CheckCRC compares
 					// it swapped to match.
-					Array.Reverse(array);
-					list.AddRange(array);
+					Array.Reverse(crc);
+					request.AddRange(crc);
 					break;
 				default:
-					list.AddRange(new byte[8]
+					request.AddRange(new byte[8]
 					{
 						2, 68, 0, 6, 16, 16, 255, 1
 					});
-					list.AddRange(Checksum.GetCRC16(list));
+					request.AddRange(Checksum.GetCRC16(request));
 					break;
 			}
 			if (_reqInfo.IsPCan)
 			{
-				byte[] pCanCommand = ProtocolCommands.getPCanCommand(_reqInfo.PCanRemote, _reqInfo.PCanRemote & 0xFFFF00FF, list.ToArray());
-				list.Clear();
-				list.AddRange(pCanCommand);
+				byte[] pCanCommand = ProtocolCommands.getPCanCommand(_reqInfo.PCanRemote, _reqInfo.PCanRemote & 0xFFFF00FF, request.ToArray());
+				request.Clear();
+				request.AddRange(pCanCommand);
 			}
 			// UDP carries the CAN-wrapped frame, so the request is wrapped for CAN first even when
 			// IsPCan is false.
 			if (_reqInfo.IsUdpTcp)
 			{
-				byte[] pCanCommand2 = ProtocolCommands.getPCanCommand(_reqInfo.PCanRemote, _reqInfo.PCanRemote & 0xFFFF00FF, list.ToArray());
-				byte[] udpCommand = ProtocolCommands.getUdpCommand(_reqInfo.RemoteIP, _reqInfo.LocalIP, _reqInfo.LocalPort.ToString(), _reqInfo.RemotePort.ToString(), null, pCanCommand2);
-				list.Clear();
-				list.AddRange(udpCommand);
+				byte[] pCanCommand = ProtocolCommands.getPCanCommand(_reqInfo.PCanRemote, _reqInfo.PCanRemote & 0xFFFF00FF, request.ToArray());
+				byte[] udpCommand = ProtocolCommands.getUdpCommand(_reqInfo.RemoteIP, _reqInfo.LocalIP, _reqInfo.LocalPort.ToString(), _reqInfo.RemotePort.ToString(), null, pCanCommand);
+				request.Clear();
+				request.AddRange(udpCommand);
 			}
 			// The target address is set on the port before writing, because the write uses it.
 			if (_reqInfo.IsI2C)
 			{
 				(_reqInfo.SerialPort as I2CSerialPort).I2C_Address = _reqInfo.I2C_Address;
 			}
-			_reqInfo.SerialPort.Write(list.ToArray(), 0, list.Count);
+			_reqInfo.SerialPort.Write(request.ToArray(), 0, request.Count);
 			Thread.Sleep(50);
-			return list.ToArray();
+			return request.ToArray();
 		}
 
 		/// <summary>
@@ -633,140 +633,138 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 		/// data or a parse exception as well. Unknown leading bytes are skipped one at a time. A
 		/// too-short remainder clears the list, so the caller keeps accumulating and tries again.
 		/// </summary>
-		private byte[] CheckAnswer(byte[] _data, bool _isPCan, bool _isUdp)
+		private byte[] CheckAnswer(byte[] _data, bool _isPCan, bool _isUdpTcp)
 		{
 			try
 			{
-				List<byte> list = new List<byte>();
-				list.AddRange(_data);
+				List<byte> remaining = new List<byte>();
+				remaining.AddRange(_data);
 				if (_isPCan)
 				{
-					byte[] answer = ProtocolCheckPCan.GetAnswer(_data, true, false, m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
-					return answer;
+					return ProtocolCheckPCan.GetAnswer(_data, true, false, m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
 				}
-				if (_isUdp)
+				if (_isUdpTcp)
 				{
-					byte[] answer2 = ProtocolCheckUdp.GetAnswer(_data, true, false, m_reqInfo.LocalIP, Convert.ToInt32(m_reqInfo.LocalPort), m_reqInfo.RemoteIP, Convert.ToInt32(m_reqInfo.RemotePort), m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
-					return answer2;
+					return ProtocolCheckUdp.GetAnswer(_data, true, false, m_reqInfo.LocalIP, m_reqInfo.LocalPort, m_reqInfo.RemoteIP, m_reqInfo.RemotePort, m_reqInfo.PCanRemote & 0xFFFF00FF, m_reqInfo.PCanRemote);
 				}
-				List<byte> list2 = new List<byte>();
+				List<byte> frame = new List<byte>();
 
-				while (list.Count > 0)
+				while (remaining.Count > 0)
 				{
-					list2.Clear();
-					switch (list[0])
+					frame.Clear();
+					switch (remaining[0])
 					{
 						case 2:
-							if (list.Count < 5)
+							if (remaining.Count < 5)
 							{
-								list.Clear();
+								remaining.Clear();
 								continue;
 							}
-							if (list[1] == 68)
+							if (remaining[1] == 68)
 							{
 								// The length is big-endian in bytes 2 and 3, and the frame spans
 								// length + 4 bytes. For example, 0x00 0x0A gives a 14-byte frame.
 								// The CRC is checked over the whole frame, including its own CRC.
-								int num2 = list[2] * 256 + list[3];
-								if (num2 + 4 <= list.Count)
+								int length = remaining[2] * 256 + remaining[3];
+								if (length + 4 <= remaining.Count)
 								{
-									list2.AddRange(list.GetRange(0, num2 + 4).ToArray());
-									if (CheckCRC(4, list2.ToArray(), null))
+									frame.AddRange(remaining.GetRange(0, length + 4).ToArray());
+									if (CheckCRC(4, frame.ToArray(), null))
 									{
-										return list2.ToArray();
+										return frame.ToArray();
 									}
 								}
 							}
-							list.RemoveAt(0);
+							remaining.RemoveAt(0);
 							continue;
 						case 1:
-							if (list.Count < 3)
+							if (remaining.Count < 3)
 							{
-								list.Clear();
+								remaining.Clear();
 								continue;
 							}
 							// The same header fits two frame types. It is tried first as length +
 							// 5 bytes with CRC16, then as length + 4 bytes with a one-byte MOD256
 							// sum.
-							if (list[1] == 0)
+							if (remaining[1] == 0)
 							{
-								if (list[2] + 5 <= list.Count)
+								if (remaining[2] + 5 <= remaining.Count)
 								{
-									list2.AddRange(list.GetRange(0, list[2] + 5).ToArray());
-									if (CheckCRC(3, list2.ToArray(), null))
+									frame.AddRange(remaining.GetRange(0, remaining[2] + 5).ToArray());
+									if (CheckCRC(3, frame.ToArray(), null))
 									{
-										return list2.ToArray();
+										return frame.ToArray();
 									}
 								}
-								if (list[2] + 4 <= list.Count)
+								if (remaining[2] + 4 <= remaining.Count)
 								{
-									list2.Clear();
-									list2.AddRange(list.GetRange(0, list[2] + 4).ToArray());
-									if (CheckCRC(2, list2.GetRange(0, list2.Count - 1).ToArray(), list2.GetRange(list2.Count - 1, 1).ToArray()))
+									frame.Clear();
+									frame.AddRange(remaining.GetRange(0, remaining[2] + 4).ToArray());
+									if (CheckCRC(2, frame.GetRange(0, frame.Count - 1).ToArray(), frame.GetRange(frame.Count - 1, 1).ToArray()))
 									{
-										return list2.ToArray();
+										return frame.ToArray();
 									}
 								}
 							}
-							list.RemoveAt(0);
+							remaining.RemoveAt(0);
 							continue;
 						case 34:
-							if (list.Count < 4)
+							if (remaining.Count < 4)
 							{
-								list.Clear();
+								remaining.Clear();
 								continue;
 							}
 							// A leading marker byte is excluded from the checksum. The sum is
 							// taken over the bytes between the marker and the final checksum byte.
-							if (list[1] == 1 && list[2] == 0 && list[3] + 4 + 1 <= list.Count)
+							if (remaining[1] == 1 && remaining[2] == 0 && remaining[3] + 4 + 1 <= remaining.Count)
 							{
-								list2.AddRange(list.GetRange(0, list[3] + 5).ToArray());
-								if (CheckCRC(2, list2.GetRange(1, list2.Count - 2).ToArray(), list2.GetRange(list2.Count - 1, 1).ToArray()))
+								frame.AddRange(remaining.GetRange(0, remaining[3] + 5).ToArray());
+								if (CheckCRC(2, frame.GetRange(1, frame.Count - 2).ToArray(), frame.GetRange(frame.Count - 1, 1).ToArray()))
 								{
-									return list2.ToArray();
+									return frame.ToArray();
 								}
 							}
-							list.RemoveAt(0);
+							remaining.RemoveAt(0);
 							continue;
 						case 51:
-							if (list.Count < 4)
+							if (remaining.Count < 4)
 							{
-								list.Clear();
+								remaining.Clear();
 								continue;
 							}
-							if (list[1] == 1 && list[2] == 0 && list[3] + 5 + 1 <= list.Count)
+							if (remaining[1] == 1 && remaining[2] == 0 && remaining[3] + 5 + 1 <= remaining.Count)
 							{
-								list2.AddRange(list.GetRange(0, list[3] + 6).ToArray());
-								if (CheckCRC(3, list2.GetRange(1, list2.Count - 3).ToArray(), list2.GetRange(list2.Count - 2, 2).ToArray()))
+								frame.AddRange(remaining.GetRange(0, remaining[3] + 6).ToArray());
+								if (CheckCRC(3, frame.GetRange(1, frame.Count - 3).ToArray(), frame.GetRange(frame.Count - 2, 2).ToArray()))
 								{
-									return list2.ToArray();
+									return frame.ToArray();
 								}
 							}
-							list.RemoveAt(0);
+							remaining.RemoveAt(0);
 							continue;
 						default:
-							if (list.Count < 2)
+							if (remaining.Count < 2)
 							{
-								list.Clear();
+								remaining.Clear();
 								continue;
 							}
 							// Here the first byte is the length and the frame spans length + 1
 							// bytes, ending in a reversed two-byte CRC.
-							if (list[1] == 10 && list[0] + 1 <= list.Count)
+							if (remaining[1] == 10 && remaining[0] + 1 <= remaining.Count)
 							{
-								list2.AddRange(list.GetRange(0, list[0] + 1).ToArray());
-								if (CheckCRC(4098, list2.GetRange(0, list2.Count - 2).ToArray(), list2.GetRange(list2.Count - 2, 2).ToArray()))
+								frame.AddRange(remaining.GetRange(0, remaining[0] + 1).ToArray());
+								if (CheckCRC(4098, frame.GetRange(0, frame.Count - 2).ToArray(), frame.GetRange(frame.Count - 2, 2).ToArray()))
 								{
-									return list2.ToArray();
+									return frame.ToArray();
 								}
 							}
 							// In this case the whole unparsed input buffer is returned, not a
 							// single frame.
-							if (list[0] == 0 && list[1] == 1)
+							if (remaining[0] == 0 && remaining[1] == 1)
 							{
 								return _data;
 							}
-							list.RemoveAt(0);
+							remaining.RemoveAt(0);
 							continue;
 					}
 				}
@@ -787,8 +785,8 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 			{
 				case 2:
 					{
-						byte[] mOD = Checksum.GetMOD256(_data);
-						if (mOD[0] != _crc[0])
+						byte[] sum = Checksum.GetMOD256(_data);
+						if (sum[0] != _crc[0])
 						{
 							return false;
 						}
@@ -797,25 +795,25 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 				case 3:
 				case 4:
 					{
-						byte[] cRC = Checksum.GetCRC16(_data);
+						byte[] crc = Checksum.GetCRC16(_data);
 						if (_crc != null)
 						{
-							if (cRC[0] != _crc[0])
+							if (crc[0] != _crc[0])
 							{
 								return false;
 							}
-							if (cRC[1] != _crc[1])
+							if (crc[1] != _crc[1])
 							{
 								return false;
 							}
 						}
 						else
 						{
-							if (cRC[0] != 0)
+							if (crc[0] != 0)
 							{
 								return false;
 							}
-							if (cRC[1] != 0)
+							if (crc[1] != 0)
 							{
 								return false;
 							}
@@ -824,14 +822,14 @@ namespace caltatra.DevTools.Communication.ReaderCheck
 					}
 				case 4098:
 					{
-						byte[] cRC = Checksum.GetCRC16(_data);
+						byte[] crc = Checksum.GetCRC16(_data);
 						if (_crc != null)
 						{
-							if (cRC[0] != _crc[1])
+							if (crc[0] != _crc[1])
 							{
 								return false;
 							}
-							if (cRC[1] != _crc[0])
+							if (crc[1] != _crc[0])
 							{
 								return false;
 							}

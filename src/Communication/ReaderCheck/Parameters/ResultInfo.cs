@@ -170,7 +170,7 @@ namespace caltatra.DevTools.Communication.ReaderCheck.Parameters
 
 				// Subtracts 48 from two ASCII digit bytes, so '1' and '2' at 31 and 32 give
 				// 1*256+2 = 258. This needs at least 43 bytes before trimming.
-				ri.ReaderID				= (int)((int)(answer[32] - 48) + ((int)(answer[31]- 48)) * 256) & 0xFFFF;
+				ri.ReaderID				= ((answer[32] - 48) + (answer[31] - 48) * 256) & 0xFFFF;
 
 				ri.Protocol				= 4097;
 				ri.Baudrate				= 115200;
@@ -188,9 +188,9 @@ namespace caltatra.DevTools.Communication.ReaderCheck.Parameters
 						// When the top two bits of byte 7 are 10, the ID is 3 bytes little-endian,
 						// otherwise 2. Bytes 34 12 01 give 0x011234 = 70196 or 0x1234 = 4660.
 						if ((answer[7] & 0xC0) == 0x80)
-							ri.ReaderID			= (int)(answer[2] * 65536) + (int)(answer[1] * 256) + answer[0];
+							ri.ReaderID			= answer[2] * 65536 + answer[1] * 256 + answer[0];
 						else
-							ri.ReaderID			= (int)(answer[1] * 256) + answer[0];
+							ri.ReaderID			= answer[1] * 256 + answer[0];
 						ri.Protocol				= 2;
 						// A _freq of 255 becomes 1356 here and in the LEGIC branch. The V4 branch
 						// keeps 255.
@@ -202,9 +202,9 @@ namespace caltatra.DevTools.Communication.ReaderCheck.Parameters
 					case 3:
 					default:
 						if ((answer[7] & 0xC0) == 0x80)
-							ri.ReaderID			= (int)answer[2] * 65536 + (int)answer[1] * 256 + answer[0];
+							ri.ReaderID			= answer[2] * 65536 + answer[1] * 256 + answer[0];
 						else
-							ri.ReaderID			= (int)answer[1] * 256 + answer[0];
+							ri.ReaderID			= answer[1] * 256 + answer[0];
 						ri.Protocol				= 3;
 						if (_freq == 255)
 							ri.Frequency		= 1356;
@@ -220,9 +220,9 @@ namespace caltatra.DevTools.Communication.ReaderCheck.Parameters
 				answer.RemoveRange(answer.Count - 2, 2);
 
 				if ((answer[7] & 0xC0) == 0x80)
-					ri.ReaderID				= (int)answer[2] * 65536 + (int)answer[1] * 256 + answer[0];
+					ri.ReaderID				= answer[2] * 65536 + answer[1] * 256 + answer[0];
 				else
-					ri.ReaderID				= (int)answer[1] * 256 + answer[0];
+					ri.ReaderID				= answer[1] * 256 + answer[0];
 
 				ri.Protocol					= 4;
 
@@ -237,9 +237,9 @@ namespace caltatra.DevTools.Communication.ReaderCheck.Parameters
 				answer.RemoveRange(answer.Count - 2, 2);
 
 				if ((answer[7] & 0xC0) == 0x80)
-					ri.ReaderID				= (int)answer[2] * 65536 + (int)answer[1] * 256 + answer[0];
+					ri.ReaderID				= answer[2] * 65536 + answer[1] * 256 + answer[0];
 				else
-					ri.ReaderID				= (int)answer[1] * 256 + answer[0];
+					ri.ReaderID				= answer[1] * 256 + answer[0];
 
 				ri.Protocol					= 4098;
 				if (_freq == 255)
