@@ -151,15 +151,15 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 						case "DETECT":
 							if (PCanBusPbcInformationEventArgs.IsPbcInfo(e.Data.ToArray()))
 							{
-								PCanBusPbcInformationEventArgs moduleInfo = new PCanBusPbcInformationEventArgs(this.m_RFIDReader.ConnectionSettings.RemotePCanAddr, e.Data.ToArray());
-								PbcDetectedList.Add(moduleInfo);
+								PCanBusPbcInformationEventArgs pbcInfo = new PCanBusPbcInformationEventArgs(this.m_RFIDReader.ConnectionSettings.RemotePCanAddr, e.Data.ToArray());
+								PbcDetectedList.Add(pbcInfo);
 
-								ProcessLogger.LogSuccess("PBC_DETECT", moduleInfo);
+								ProcessLogger.LogSuccess("PBC_DETECT", pbcInfo);
 
-								try { if (PbcDetected != null) { PbcDetected(this, moduleInfo); } }
+								try { if (PbcDetected != null) { PbcDetected(this, pbcInfo); } }
 								catch { }
 
-								foreach (PCanBusReaderInformationEventArgs readerInfo in moduleInfo.ModuleInfoList)
+								foreach (PCanBusReaderInformationEventArgs readerInfo in pbcInfo.ModuleInfoList)
 								{
 									ReaderDetectedList.Add(readerInfo);
 
@@ -171,12 +171,12 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 							}
 							else
 							{
-								PCanBusReaderInformationEventArgs moduleInfo = new PCanBusReaderInformationEventArgs(this.m_RFIDReader.ConnectionSettings.RemotePCanAddr, e.Data.ToArray());
-								ReaderDetectedList.Add(moduleInfo);
+								PCanBusReaderInformationEventArgs readerInfo = new PCanBusReaderInformationEventArgs(this.m_RFIDReader.ConnectionSettings.RemotePCanAddr, e.Data.ToArray());
+								ReaderDetectedList.Add(readerInfo);
 
-								ProcessLogger.LogSuccess("READER_DETECT", moduleInfo);
+								ProcessLogger.LogSuccess("READER_DETECT", readerInfo);
 
-								try { if (ReaderDetected != null) { ReaderDetected(this, moduleInfo); } }
+								try { if (ReaderDetected != null) { ReaderDetected(this, readerInfo); } }
 								catch { }
 							}
 							break;

@@ -87,8 +87,8 @@ namespace caltatra.DevTools.Communication.PCanBusControl
 
             switch(_detectBytes[2])
             {
-                case (byte)2:
-                case (byte)3:
+                case 2:
+                case 3:
                     break;
                 default: throw new ArgumentException("Is not Reader Information"); 
             }
@@ -114,10 +114,10 @@ namespace caltatra.DevTools.Communication.PCanBusControl
             // address byte.
             switch (_detectBytes[2])
             {
-                case (byte)2:   // BIG Reader 
+                case 2:   // BIG Reader 
                     blist.RemoveRange(0, 15);
                     break;
-                case (byte)3:   // LITTLE Reader
+                case 3:   // LITTLE Reader
                     blist.RemoveRange(0, 15);
                     // E.g. address 0x00001200 with byte 14 = 0x05 becomes 0x00001205.
                     PCanAddress = (PCanAddress & 0xFFFFFF00) + _detectBytes[14];
