@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using caltatra.DevTools.Converter;
+using caltatra.DevTools.DataStructures.NFC.TLV_Blocks;
 
 namespace caltatra.DevTools.DataStructures
 {
@@ -29,7 +30,7 @@ namespace caltatra.DevTools.DataStructures
                 throw new ArgumentException("Not enough bytes for a NDEFMessage TLV");
 
             // 0x03 is the NDEF Message TLV tag; anything else is rejected, not skipped.
-            if (_messageHeaderBytes[0] != 0x03)
+            if (_messageHeaderBytes[0] != (byte)TLV_Block.TlvTypes.NdefMessageTLV)
                 throw new ArgumentException("Bytes do not represent an NDEFMessage");
 
             // A length byte of 0xFF marks the three-byte form: 0xFF followed by a big-endian
@@ -69,27 +70,27 @@ namespace caltatra.DevTools.DataStructures
             if (_messageBytes.Length < 2)
                 throw new ArgumentException("Not enough bytes to contain an NDEF Message");
 
-            if (_messageBytes[0] != 0x03)
+            if (_messageBytes[0] != (byte)TLV_Block.TlvTypes.NdefMessageTLV)
                 throw new ArgumentException("Bytes do not represent an NDEFMessage");
 
-            int l = 0;
+            int valueLength = 0;
 
             if (_messageBytes[1] == 0xFF)
             {
                 if (_messageBytes.Length < 4)
                     throw new ArgumentException("Not enough bytes to contain an NDEF Message");
 
-                // Three-byte form, e.g. 0xFF 0x01 0x00 gives l = 256.
-                l = _messageBytes[2] * 256 + _messageBytes[3];
+                // Three-byte form, e.g. 0xFF 0x01 0x00 gives valueLength = 256.
+                valueLength = _messageBytes[2] * 256 + _messageBytes[3];
             }
             else
             {
-                l = _messageBytes[1];
+                valueLength = _messageBytes[1];
             }
 
-            // The l value bytes must follow the tag and the one- or three-byte length field.
-            if (_messageBytes.Length - (_messageBytes[1] == 0xFF ? 4 : 2) < l)
-                throw new ArgumentException("Not enough bytes to complete NDEF MEssage! Expected >= " + l);
+            // The value bytes must follow the tag and the one- or three-byte length field.
+            if (_messageBytes.Length - (_messageBytes[1] == 0xFF ? 4 : 2) < valueLength)
+                throw new ArgumentException("Not enough bytes to complete NDEF MEssage! Expected >= " + valueLength);
 
             // Copies the input so the TLV header can be stripped without touching the caller's
             // array.
@@ -108,9 +109,9 @@ namespace caltatra.DevTools.DataStructures
                 by.RemoveRange(0, 3);
             }
 
-            // Only the first l value bytes are parsed; anything after the TLV value, such as a
+            // Only the first valueLength bytes are parsed; anything after the TLV value, such as a
             // terminator TLV, is ignored. A record that cannot be parsed throws to the caller.
-            RecordList.AddRange(NdefRecord.GetRecords(by.GetRange(0, l).ToArray()));
+            RecordList.AddRange(NdefRecord.GetRecords(by.GetRange(0, valueLength).ToArray()));
         }
 
         /// <summary>
@@ -315,7 +316,7 @@ namespace caltatra.DevTools.DataStructures
                 _result.Insert(0, 0xFF);
             }
             // Inserted last so the 0x03 TLV tag ends up first.
-            _result.Insert(0, 0x03);
+            _result.Insert(0, (byte)TLV_Block.TlvTypes.NdefMessageTLV);
 
             return _result.ToArray();
         }

@@ -275,9 +275,9 @@ namespace caltatra.DevTools.DataStructures
             by.AddRange(_recordBytes);
 
             by.RemoveRange(0, (int)Header.HeadByteLength);
-            TypeBytes = by.GetRange(0, (int)Header.TypeLength).ToArray();
+            TypeBytes = by.GetRange(0, Header.TypeLength).ToArray();
             by.RemoveRange(0, Header.TypeLength);
-            IdBytes = by.GetRange(0, (int)Header.IdLength).ToArray();
+            IdBytes = by.GetRange(0, Header.IdLength).ToArray();
             by.RemoveRange(0, Header.IdLength);
 
             // A List<byte> cannot hold more than int.MaxValue items, so a length above that cannot

@@ -260,27 +260,27 @@ namespace caltatra.DevTools.DataStructures
             if (ShortRecord)
                 m_PayloadLength = _recordBytes[2];
             else
-                m_PayloadLength = (uint)(_recordBytes[2] * 16777216u +
-                                        _recordBytes[3] * 65536u +
-                                        _recordBytes[4] * 256u +
-                                        _recordBytes[5]);
+                m_PayloadLength = _recordBytes[2] * 16777216u +
+                                  _recordBytes[3] * 65536u +
+                                  _recordBytes[4] * 256u +
+                                  _recordBytes[5];
 
-            // si is the index of the ID length byte, which comes right after the payload length
-            // field.
-            int si;
+            // idLengthIndex is the index of the ID length byte, which comes right after the payload
+            // length field.
+            int idLengthIndex;
 
             if (ShortRecord)
-                si = 3;
+                idLengthIndex = 3;
             else
-                si = 6;
+                idLengthIndex = 6;
 
-            // When IL is set, the ID length byte at si is read without a bounds check; a 3-byte
-            // input then throws IndexOutOfRangeException.
+            // When IL is set, the ID length byte at idLengthIndex is read without a bounds check; a
+            // 3-byte input then throws IndexOutOfRangeException.
             if (IdLengthPresent)
             {
                 // Stored past the IdLength setter, which would clear IdLengthPresent for a value of
                 // 0 and so leave the ID length byte that is present out of HeadByteLength.
-                m_IdLength = _recordBytes[si];
+                m_IdLength = _recordBytes[idLengthIndex];
             }
         }
 

@@ -98,7 +98,7 @@ namespace caltatra.DevTools.DataStructures.UHF
         public byte GetAFI()
         {
             if (IsUID)
-                return (byte)PC[1];
+                return PC[1];
             else
                 return 0;
         }
@@ -215,9 +215,9 @@ namespace caltatra.DevTools.DataStructures.UHF
                     }
                     else if (IsQC_UID)
                     {
-                        UHF_TagUID_QC gtinTag = Get_UHF_TagUID_QC();
-                        if (gtinTag != null)
-                            return gtinTag.UIDString;
+                        UHF_TagUID_QC qcTag = Get_UHF_TagUID_QC();
+                        if (qcTag != null)
+                            return qcTag.UIDString;
                     }
                 }
                 catch { }
@@ -226,9 +226,9 @@ namespace caltatra.DevTools.DataStructures.UHF
                 // gets a generic UID string if possible.
                 try
                 {
-                    UHF_TagUID euTag = Get_UHF_TagUID();
-                    if (euTag != null)
-                        return euTag.UIDString;
+                    UHF_TagUID uidTag = Get_UHF_TagUID();
+                    if (uidTag != null)
+                        return uidTag.UIDString;
                 }
                 catch { }
             }

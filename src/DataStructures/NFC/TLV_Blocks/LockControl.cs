@@ -38,7 +38,7 @@ namespace caltatra.DevTools.DataStructures.NFC.TLV_Blocks
             {
                 throw new ArgumentException("Not enough bytes to contain a Lock Control TLV");
             }
-            if (_lockControlTlvBytes[0] != 0x01)
+            if (_lockControlTlvBytes[0] != (byte)TLV_Block.TlvTypes.LockControlTLV)
             {
                 throw new ArgumentException("Bytes do not represent a Lock Control TLV");
             }
@@ -67,7 +67,7 @@ namespace caltatra.DevTools.DataStructures.NFC.TLV_Blocks
         public Byte[] ToByteArray()
         {
             Byte[] retBytes = new byte[5];
-            retBytes[0] = 0x01;
+            retBytes[0] = (byte)TLV_Block.TlvTypes.LockControlTLV;
             retBytes[1] = 0x03;
 
             retBytes[2] = Position;

@@ -35,7 +35,7 @@ namespace caltatra.DevTools.DataStructures.NFC.TLV_Blocks
             {
                 throw new ArgumentException("Not enough bytes to contain a Memory Control TLV");
             }
-            if (_memControlTlvBytes[0] != 0x02)
+            if (_memControlTlvBytes[0] != (byte)TLV_Block.TlvTypes.MemoryControlTLV)
             {
                 throw new ArgumentException("Bytes do not represent a Memory Control TLV");
             }
@@ -59,7 +59,7 @@ namespace caltatra.DevTools.DataStructures.NFC.TLV_Blocks
         public Byte[] ToByteArray()
         {
             Byte[] retBytes = new byte[5];
-            retBytes[0] = 0x02;
+            retBytes[0] = (byte)TLV_Block.TlvTypes.MemoryControlTLV;
             retBytes[1] = 0x03;
 
             retBytes[2] = Position;
