@@ -151,7 +151,7 @@ namespace caltatra.DevTools
                 {
                     // Ticks divided by counts per second give seconds, e.g. 3000000 ticks at
                     // 10000000 per second give 0.3 s.
-                    duration = (double)((watchInfos[_index].stopTime - watchInfos[_index].startTime)) / (double)freq;
+                    duration = (double)(watchInfos[_index].stopTime - watchInfos[_index].startTime) / freq;
                 }
                 switch (_format)
                 {
@@ -193,7 +193,7 @@ namespace caltatra.DevTools
                 {
                     actualtime = 0L;
                     StopWatch.Extended.QueryPerformanceCounter(out actualtime);
-                    duration = (double)((actualtime - watchInfos[_index].startTime)) / (double)freq;
+                    duration = (double)(actualtime - watchInfos[_index].startTime) / freq;
                 }
                 switch (_format)
                 {
@@ -238,9 +238,9 @@ namespace caltatra.DevTools
                 }
                 return duration;
             }
-            static public double StopAndShow(TimerFormat _fomat)
+            static public double StopAndShow(TimerFormat _format)
             {
-                return StopAndShow(0, _fomat);
+                return StopAndShow(0, _format);
             }
             static public double StopAndShow()
             {

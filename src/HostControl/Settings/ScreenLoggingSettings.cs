@@ -29,7 +29,7 @@ namespace caltatra.DevTools.HostControl.Settings
             ScreenLoggingSettings result = null;
             _errorMessage = string.Empty;
             if (!XML.LoadFromXML(Definitions.SETTINGS_PATH + Definitions.SettingsScreenLoggingFileName, out result, out _errorMessage))
-                return result = new ScreenLoggingSettings();
+                return new ScreenLoggingSettings();
 
             return result;
         }

@@ -130,7 +130,7 @@ namespace caltatra.DevTools.HostControl.Settings
             _errorMessage = String.Empty;
             if (!XML.LoadFromXML<TextFileLoggingSettings>(Definitions.SETTINGS_PATH + Definitions.SettingsTextFileLoggingFileName, out _settings, out _errorMessage))
             {
-                return _settings = new TextFileLoggingSettings();
+                return new TextFileLoggingSettings();
             }
             else
             {

@@ -95,8 +95,8 @@ namespace caltatra.DevTools.HostControl.Settings
         /// </summary>
         public static UdpLoggingSettings Load()
         {
-            string text = string.Empty;
-            return Load(out text);
+            string errorMessage = string.Empty;
+            return Load(out errorMessage);
         }
 
         /// <summary>
@@ -118,8 +118,8 @@ namespace caltatra.DevTools.HostControl.Settings
 
         public bool Save()
         {
-            string text = string.Empty;
-            return Save(out text);
+            string errorMessage = string.Empty;
+            return Save(out errorMessage);
         }
 
         /// <summary>
@@ -144,10 +144,10 @@ namespace caltatra.DevTools.HostControl.Settings
 
             defaultSettings.RemoteHostList.Add(new RemoteHostToSend());
 
-            var _temp = new RemoteHostToSend();
-            _temp.Address = "localhost";
-            _temp.Port = 65535;
-            defaultSettings.RemoteHostList.Add(_temp);
+            var localHost = new RemoteHostToSend();
+            localHost.Address = "localhost";
+            localHost.Port = 65535;
+            defaultSettings.RemoteHostList.Add(localHost);
 
             return defaultSettings;
         }

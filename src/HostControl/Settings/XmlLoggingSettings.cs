@@ -105,7 +105,7 @@ namespace caltatra.DevTools.HostControl.Settings
             XmlLoggingSettings result = null;
             _errorMessage = string.Empty;
             if (!XML.LoadFromXML(caltatra.DevTools.HostControl.Settings.Definitions.SETTINGS_PATH + caltatra.DevTools.HostControl.Settings.Definitions.SettingsXmlLoggingFileName, out result, out _errorMessage))
-                return result = new XmlLoggingSettings();
+                return new XmlLoggingSettings();
 
             // A stored extension without a dot, e.g. "xml", is turned into ".xml"; an empty
             // extension is kept as it is.
